@@ -261,7 +261,7 @@ namespace UruLinkbookManager
 				{
 					FileInfo fi = new FileInfo(ULMConfig.BaseFolder + "/dat/" + datFiles[i]);
 					if (fi.Extension == ".sum")
-						return true;
+						continue;
 					return false;
 				}
 			}
@@ -474,7 +474,7 @@ namespace UruLinkbookManager
 
 			for (int i = 0; i < mirrors.Count && !w.ShouldCancel; i++)
 			{
-				w.updateMirror(0, mirrors.Count);
+				w.updateMirror(i, mirrors.Count);
 				if (!mirrors[i].ftpuploadaddr.Equals(""))
 				{
 					mirrors[i].StartUpload(new UploadMessager(w.uploadCallBack), this);

@@ -117,10 +117,11 @@ namespace UruLinkbookManager
 				uploadNext(u, files, i + 1);
 				return;
 			}
+			long length = Math.Max(1, new FileInfo(files[i]).Length);
 			WebClient client = new WebClient();
 			client.UploadProgressChanged += delegate(object sender, UploadProgressChangedEventArgs e)
 			{
-				m.percent = e.ProgressPercentage;
+				m.percent = (int)(e.BytesSent * 100 / length); // the FTP upload does not know its total
 				u(m);
 			};
 			client.UploadFileCompleted += delegate(object sender, UploadFileCompletedEventArgs e)

@@ -2,6 +2,7 @@ using System;
 
 namespace UruLinkbookManager
 {
+	/// <summary>The kinds after FileFailed end a download.</summary>
 	public enum DownloadStatusCode
 	{
 		Progress,

@@ -84,7 +84,7 @@ namespace UruLinkbookManager
 				match = match.NextMatch();
 			}
 
-			markerRegex = new Regex(@"^sdlfile:([0-9a-zA-z\.\-\+_]*)=([0-9A-Za-z+\/=]*)", RegexOptions.Multiline | RegexOptions.IgnoreCase);
+			markerRegex = new Regex(@"^sdlfile:([0-9a-zA-Z\.\-\+_]*)=([0-9A-Za-z+\/=]*)", RegexOptions.Multiline | RegexOptions.IgnoreCase);
 			match = markerRegex.Match(pagedata);
 			while (match.Success)
 			{
@@ -96,7 +96,7 @@ namespace UruLinkbookManager
 				match = match.NextMatch();
 			}
 
-			markerRegex = new Regex(@"^pyfile:([0-9a-zA-z\.\-\+_]*)=([0-9A-Za-z+\/=]*)", RegexOptions.Multiline | RegexOptions.IgnoreCase);
+			markerRegex = new Regex(@"^pyfile:([0-9a-zA-Z\.\-\+_]*)=([0-9A-Za-z+\/=]*)", RegexOptions.Multiline | RegexOptions.IgnoreCase);
 			match = markerRegex.Match(pagedata);
 			while (match.Success)
 			{
@@ -108,7 +108,7 @@ namespace UruLinkbookManager
 				match = match.NextMatch();
 			}
 
-			markerRegex = new Regex(@"^sfxfile:([0-9a-zA-z\.\-\+_]*)=([0-9A-Za-z+\/=]*)", RegexOptions.Multiline | RegexOptions.IgnoreCase);
+			markerRegex = new Regex(@"^sfxfile:([0-9a-zA-Z\.\-\+_]*)=([0-9A-Za-z+\/=]*)", RegexOptions.Multiline | RegexOptions.IgnoreCase);
 			match = markerRegex.Match(pagedata);
 			while (match.Success)
 			{
@@ -120,7 +120,7 @@ namespace UruLinkbookManager
 				match = match.NextMatch();
 			}
 
-			markerRegex = new Regex(@"^linkimgfile:([0-9a-zA-z\.\-\+_]*)=([0-9A-Za-z+\/=]*)", RegexOptions.Multiline | RegexOptions.IgnoreCase);
+			markerRegex = new Regex(@"^linkimgfile:([0-9a-zA-Z\.\-\+_]*)=([0-9A-Za-z+\/=]*)", RegexOptions.Multiline | RegexOptions.IgnoreCase);
 			match = markerRegex.Match(pagedata);
 			while (match.Success)
 			{

@@ -60,6 +60,7 @@ namespace UruLinkbookManager.Tests
 			Assert.Equal(text, page.getPageString());
 			Assert.Equal("", page.mirrors[0].ftpuploadaddr);
 			Assert.Equal("ftp://127.0.0.1/age/", page.mirrors[1].ftpuploadaddr);
+			Assert.DoesNotContain("..", read("sdlfile:..\\a.sdl=\r\npyfile:..\\a.py=\r\nsfxfile:..\\a.ogg=\r\nlinkimgfile:..\\a.jpg=\r\n").getPageString());
 		}
 
 		[Fact]

@@ -176,7 +176,7 @@ namespace UruLinkbookManager
 		public string getPageString()
 		{
 			string pagestring = "[version " + version + "]\r\n";
-			pagestring += "description:" + description + "\r\n"; ;
+			pagestring += "description:" + description + "\r\n";
 			
 			for (int i = 0; i < datFiles.Count; i++)
 			{
